@@ -1,0 +1,166 @@
+// The engine's part, for the example and the tests: builds the tour's scene as its scene file
+// would, delivers what the engine delivers (messages, triggers, held keys, button clicks) and runs
+// frames, as the main thread's synchronization context.
+using System.Collections.Concurrent;
+using System.Reflection;
+using ChatGptNpc;
+using MetaversePack.Runtime;
+using Photon.Pun;
+using TMPro;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+
+public class TourScene : SynchronizationContext
+{
+    public static readonly StandInServers Servers = new();
+
+    readonly ConcurrentQueue<Action> posted = new();
+    int running;
+
+    public readonly Camera Camera;
+    public readonly ChatGptContextInfo Sede, SelezioneCorso, QuizMode, ChatMode;
+    public readonly GameObject Guide, Player;
+    public readonly AIRoom[] Rooms;
+    public AssetBundleDownload LoadingPanel;
+    public GameObject RetryButton;
+
+    public TourScene(bool water = true)
+    {
+        GameObject.scene.Clear();
+        Input.held.Clear();
+        SetSynchronizationContext(this);
+        Addressables.RemoteLoadPath = Servers.Url + "/assets";
+
+        Camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+        if (water)
+            new GameObject("Water").AddComponent<NVWaterShaders>();
+        new GameObject("BuildTargets").AddComponent<BuildTargets_ITSTour>();
+        new GameObject("Exit").AddComponent<Exit>();
+
+        Sede = Context("Sede", "Sei la guida della sede.");
+        SelezioneCorso = Context("SelezioneCorso", "Scegli un corso: [NOME CORSO], o [stop].", "[stop]");
+        QuizMode = Context("QuizMode", "Fai le domande del test; [redo] lo ripete, [change] cambia corso.");
+        ChatMode = Context("ChatMode", "Rispondi sull'ITS.");
+
+        Guide = new GameObject("Guide");
+        Set(Guide.AddComponent<ChatBotNpc>(), "answerText", Guide.AddComponent<TMP_Text>());
+        var handler = Guide.AddComponent<ChatGptHandler>();
+        Set(handler, "apiUrl", Servers.Url + "/v1/chat/completions");
+        Set(handler, "apiKey", "chiave-di-prova");
+        handler.currentContextInfo = Sede;
+        var interactions = Guide.AddComponent<ChatBotNpcInteractions>();
+        interactions.quizModeContextInfo = QuizMode;
+        Set(interactions, "chatModeContextInfo", ChatMode);
+        var quiz = Guide.AddComponent<GalriroQuizManager>();
+        quiz.baseUrl = Servers.Url;
+        Set(quiz, "selezioneCorsoContextInfo", SelezioneCorso);
+        Guide.AddComponent<LocomotionSimpleAgent>();
+
+        Rooms = new[]
+        {
+            Room("Laboratorio", 10, ("Stampanti", "Tre stampanti 3D."), ("Banchi", "Dodici postazioni.")),
+            Room("Aula", -10, ("Proiettore", "Per le lezioni."), ("Scaffali", "I libri di testo.")),
+        };
+        var manager = new GameObject("AIRoomsManager").AddComponent<AIRoomsManager>();
+        Set(manager, "sedeContextInfo", Sede);
+        Set(manager, "aiRooms", Rooms);
+
+        Player = AddPlayer(true);
+        Wake(GameObject.scene);
+    }
+
+    public GameObject AddPlayer(bool isMine)
+    {
+        var player = new GameObject("Player");
+        player.AddComponent<PhotonView>().IsMine = isMine;
+        player.AddComponent<AIRoomsActor>();
+        return player;
+    }
+
+    public Collider Room(string name) => Rooms.First(room => room.roomArea.gameObject.name == name).roomArea;
+
+    /// <summary>A loading panel for the address wakes, as when its scene loads.</summary>
+    public void Download(string address)
+    {
+        var panel = new GameObject("LoadingPanel");
+        RetryButton = new GameObject("Retry");
+        LoadingPanel = panel.AddComponent<AssetBundleDownload>();
+        Set(LoadingPanel, "assetName", address);
+        Set(LoadingPanel, "panelCanvasGroup", panel.AddComponent<CanvasGroup>());
+        Set(LoadingPanel, "infoText", panel.AddComponent<TMP_Text>());
+        Set(LoadingPanel, "buttonRetry", RetryButton);
+        Wake(new[] { panel, RetryButton });
+    }
+
+    public GameObject ChildOf(Component parent) => GameObject.scene.FirstOrDefault(g => g.transform.parent == parent.transform);
+
+    public void HoldForOneFrame(KeyCode key)
+    {
+        Input.held.Add(key);
+        Frame();
+        Input.held.Remove(key);
+    }
+
+    /// <summary>Update and OnGUI on every object, then the work posted to the main thread.</summary>
+    public void Frame()
+    {
+        foreach (var gameObject in GameObject.scene.ToArray())
+        {
+            gameObject.SendMessage("Update");
+            gameObject.SendMessage("OnGUI");
+        }
+
+        for (int count = posted.Count; count > 0 && posted.TryDequeue(out var work); count--)
+        {
+            try { work(); }
+            catch (Exception e) { Debug.LogError(e); }
+        }
+    }
+
+    /// <summary>Runs frames until no async work is left (ten seconds at most).</summary>
+    public void RunFrames(Action afterFrame = null)
+    {
+        var end = DateTime.UtcNow.AddSeconds(10);
+        do
+        {
+            Frame();
+            afterFrame?.Invoke();
+            Thread.Sleep(1);
+        } while ((running > 0 || !posted.IsEmpty) && DateTime.UtcNow < end);
+    }
+
+    public override void Post(SendOrPostCallback callback, object state) => posted.Enqueue(() => callback(state));
+    public override void OperationStarted() => Interlocked.Increment(ref running);
+    public override void OperationCompleted() => Interlocked.Decrement(ref running);
+
+    static void Wake(IEnumerable<GameObject> objects)
+    {
+        var awake = objects.ToArray();
+        foreach (var gameObject in awake) gameObject.SendMessage("Awake");
+        foreach (var gameObject in awake) gameObject.SendMessage("Start");
+    }
+
+    /// <summary>A serialized field, as the scene file and the inspector see it.</summary>
+    public static FieldInfo Field(object target, string name) =>
+        target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+
+    static T Set<T>(T target, string field, object value)
+    {
+        Field(target, field).SetValue(target, value);
+        return target;
+    }
+
+    static ChatGptContextInfo Context(string name, string text, params string[] tags) =>
+        Set(new ChatGptContextInfo { name = name, contextText = text }, "responseTags", tags.ToList());
+
+    static AIRoom Room(string name, float x, params (string title, string description)[] infos)
+    {
+        var area = new GameObject(name) { tag = "AIRoom" };
+        area.transform.position = new Vector3(x, 0, 0);
+        return new AIRoom
+        {
+            roomArea = area.AddComponent<Collider>(),
+            roomDatas = infos.Select(info => Set(Set(new InfoboxData { name = info.title }, "title", info.title), "description", info.description)).ToArray(),
+        };
+    }
+}

@@ -32,7 +32,7 @@ while (!quit && Console.ReadLine() is string line)
             case "download": scene.Download(argument); break;
             case "retry": scene.LoadingPanel.DownloadAssetBundle(); break;
             default:
-                Console.WriteLine("commands: esc, tour on|off, enter <room>, leave <room>, say <text>, quiz, download <address>, retry");
+                Console.WriteLine("unknown command (README.md lists them)");
                 continue;
         }
     }
@@ -50,14 +50,13 @@ void Report()
 {
     var guide = scene.Guide.transform;
     var agent = LocomotionSimpleAgent.Instance;
-    var lookTarget = (Transform)TourScene.Field(agent, "lookTarget").GetValue(agent);
+    bool Locked(string field) => TourScene.Field(agent, field).GetValue(agent) != null;
     var received = TourScene.Servers.ChatReceived;
     var state = new Dictionary<string, string>
     {
-        ["camera depth texture"] = scene.Camera.depthTextureMode.ToString(),
+        ["camera depth texture"] = Camera.main.depthTextureMode.ToString(),
         ["guide"] = $"at {guide.position}, facing {guide.forward}" +
-            (TourScene.Field(agent, "lockedPosition").GetValue(agent) != null ? ", held there" : "") +
-            (lookTarget ? ", looking at " + lookTarget.gameObject.name : ""),
+            (Locked("lockedPosition") ? ", held there" : "") + (Locked("lookTarget") ? ", turned to the player" : ""),
         ["guide says"] = scene.Guide.GetComponent<TMPro.TMP_Text>().text,
         ["guide context"] = ChatGptHandler.Instance.currentContextInfo.name,
         ["model received"] = received.IsEmpty ? "nothing"

@@ -17,8 +17,6 @@ public class TourScene : SynchronizationContext
     readonly ConcurrentQueue<Action> posted = new();
     int running;
 
-    public readonly Camera Camera;
-    public readonly ChatGptContextInfo Sede, SelezioneCorso, QuizMode, ChatMode;
     public readonly GameObject Guide, Player;
     public readonly AIRoom[] Rooms;
     public AssetBundleDownload LoadingPanel;
@@ -31,29 +29,21 @@ public class TourScene : SynchronizationContext
         SetSynchronizationContext(this);
         Addressables.RemoteLoadPath = Servers.Url + "/assets";
 
-        Camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+        new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         if (water)
             new GameObject("Water").AddComponent<NVWaterShaders>();
         new GameObject("BuildTargets").AddComponent<BuildTargets_ITSTour>();
         new GameObject("Exit").AddComponent<Exit>();
 
-        Sede = Context("Sede", "Sei la guida della sede.");
-        SelezioneCorso = Context("SelezioneCorso", "Scegli un corso: [NOME CORSO], o [stop].", "[stop]");
-        QuizMode = Context("QuizMode", "Fai le domande del test; [redo] lo ripete, [change] cambia corso.");
-        ChatMode = Context("ChatMode", "Rispondi sull'ITS.");
-
+        var sede = Context("Sede", "Sei la guida della sede.");
         Guide = new GameObject("Guide");
-        Set(Guide.AddComponent<ChatBotNpc>(), "answerText", Guide.AddComponent<TMP_Text>());
-        var handler = Guide.AddComponent<ChatGptHandler>();
-        Set(handler, "apiUrl", Servers.Url + "/v1/chat/completions");
-        Set(handler, "apiKey", "chiave-di-prova");
-        handler.currentContextInfo = Sede;
-        var interactions = Guide.AddComponent<ChatBotNpcInteractions>();
-        interactions.quizModeContextInfo = QuizMode;
-        Set(interactions, "chatModeContextInfo", ChatMode);
-        var quiz = Guide.AddComponent<GalriroQuizManager>();
-        quiz.baseUrl = Servers.Url;
-        Set(quiz, "selezioneCorsoContextInfo", SelezioneCorso);
+        Set(Guide.AddComponent<ChatBotNpc>(), ("answerText", Guide.AddComponent<TMP_Text>()));
+        Set(Guide.AddComponent<ChatGptHandler>(), ("apiUrl", Servers.Url + "/v1/chat/completions"), ("apiKey", "chiave-di-prova"), ("currentContextInfo", sede));
+        Set(Guide.AddComponent<ChatBotNpcInteractions>(),
+            ("quizModeContextInfo", Context("QuizMode", "Fai le domande del test; [redo] lo ripete, [change] cambia corso.")),
+            ("chatModeContextInfo", Context("ChatMode", "Rispondi sull'ITS.")));
+        Set(Guide.AddComponent<GalriroQuizManager>(), ("baseUrl", Servers.Url),
+            ("selezioneCorsoContextInfo", Context("SelezioneCorso", "Scegli un corso: [NOME CORSO], o [stop].", "[stop]")));
         Guide.AddComponent<LocomotionSimpleAgent>();
 
         Rooms = new[]
@@ -61,9 +51,7 @@ public class TourScene : SynchronizationContext
             Room("Laboratorio", 10, ("Stampanti", "Tre stampanti 3D."), ("Banchi", "Dodici postazioni.")),
             Room("Aula", -10, ("Proiettore", "Per le lezioni."), ("Scaffali", "I libri di testo.")),
         };
-        var manager = new GameObject("AIRoomsManager").AddComponent<AIRoomsManager>();
-        Set(manager, "sedeContextInfo", Sede);
-        Set(manager, "aiRooms", Rooms);
+        Set(new GameObject("AIRoomsManager").AddComponent<AIRoomsManager>(), ("sedeContextInfo", sede), ("aiRooms", Rooms));
 
         Player = AddPlayer(true);
         Wake(GameObject.scene);
@@ -79,16 +67,13 @@ public class TourScene : SynchronizationContext
 
     public Collider Room(string name) => Rooms.First(room => room.roomArea.gameObject.name == name).roomArea;
 
-    /// <summary>A loading panel for the address wakes, as when its scene loads.</summary>
+    // A loading panel for the address wakes, as when its scene loads.
     public void Download(string address)
     {
         var panel = new GameObject("LoadingPanel");
         RetryButton = new GameObject("Retry");
-        LoadingPanel = panel.AddComponent<AssetBundleDownload>();
-        Set(LoadingPanel, "assetName", address);
-        Set(LoadingPanel, "panelCanvasGroup", panel.AddComponent<CanvasGroup>());
-        Set(LoadingPanel, "infoText", panel.AddComponent<TMP_Text>());
-        Set(LoadingPanel, "buttonRetry", RetryButton);
+        LoadingPanel = Set(panel.AddComponent<AssetBundleDownload>(), ("assetName", address),
+            ("panelCanvasGroup", panel.AddComponent<CanvasGroup>()), ("infoText", panel.AddComponent<TMP_Text>()), ("buttonRetry", RetryButton));
         Wake(new[] { panel, RetryButton });
     }
 
@@ -101,7 +86,7 @@ public class TourScene : SynchronizationContext
         Input.held.Remove(key);
     }
 
-    /// <summary>Update and OnGUI on every object, then the work posted to the main thread.</summary>
+    // Update and OnGUI on every object, then the work posted to the main thread.
     public void Frame()
     {
         foreach (var gameObject in GameObject.scene.ToArray())
@@ -117,7 +102,7 @@ public class TourScene : SynchronizationContext
         }
     }
 
-    /// <summary>Runs frames until no async work is left (ten seconds at most).</summary>
+    // Runs frames until no async work is left (ten seconds at most).
     public void RunFrames(Action afterFrame = null)
     {
         var end = DateTime.UtcNow.AddSeconds(10);
@@ -140,18 +125,19 @@ public class TourScene : SynchronizationContext
         foreach (var gameObject in awake) gameObject.SendMessage("Start");
     }
 
-    /// <summary>A serialized field, as the scene file and the inspector see it.</summary>
+    // A serialized field, as the scene file and the inspector see it.
     public static FieldInfo Field(object target, string name) =>
         target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
-    static T Set<T>(T target, string field, object value)
+    static T Set<T>(T target, params (string field, object value)[] fields)
     {
-        Field(target, field).SetValue(target, value);
+        foreach (var (field, value) in fields)
+            Field(target, field).SetValue(target, value);
         return target;
     }
 
     static ChatGptContextInfo Context(string name, string text, params string[] tags) =>
-        Set(new ChatGptContextInfo { name = name, contextText = text }, "responseTags", tags.ToList());
+        Set(new ChatGptContextInfo { name = name, contextText = text }, ("responseTags", tags.ToList()));
 
     static AIRoom Room(string name, float x, params (string title, string description)[] infos)
     {
@@ -160,7 +146,7 @@ public class TourScene : SynchronizationContext
         return new AIRoom
         {
             roomArea = area.AddComponent<Collider>(),
-            roomDatas = infos.Select(info => Set(Set(new InfoboxData { name = info.title }, "title", info.title), "description", info.description)).ToArray(),
+            roomDatas = infos.Select(info => Set(new InfoboxData { name = info.title }, ("title", info.title), ("description", info.description))).ToArray(),
         };
     }
 }

@@ -8,8 +8,7 @@ namespace UnityEngine.AddressableAssets
 {
     public static class Addressables
     {
-        /// <summary>The remote load path of the build's profile, without a trailing slash.</summary>
-        public static string RemoteLoadPath;
+        public static string RemoteLoadPath; // the profile's remote load path
 
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(object key) where T : Object
         {
@@ -52,7 +51,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public T Result { get; private set; }
         public event Action<AsyncOperationHandle<T>> Completed;
 
-        /// <summary>Completed handlers run before IsDone turns true, as in the engine.</summary>
+        // Completed handlers run before IsDone turns true, as in the engine.
         internal void Finish(T result, Exception exception)
         {
             Result = result;

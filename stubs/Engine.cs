@@ -24,10 +24,9 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object
         {
             var copy = (T)Activator.CreateInstance(original.GetType());
-            for (var type = original.GetType(); type != typeof(Object); type = type.BaseType)
-                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (field.IsPublic && !field.IsDefined(typeof(NonSerializedAttribute)) || field.IsDefined(typeof(SerializeField)))
-                        field.SetValue(copy, field.GetValue(original));
+            foreach (var field in original.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                if (field.IsPublic && !field.IsDefined(typeof(NonSerializedAttribute)) || field.IsDefined(typeof(SerializeField)))
+                    field.SetValue(copy, field.GetValue(original));
             copy.name = original.name + "(Clone)";
             return copy;
         }
@@ -164,7 +163,7 @@ namespace UnityEngine
         public static void Quit() => quitting?.Invoke();
     }
 
-    public enum KeyCode { None, Escape }
+    public enum KeyCode { Escape }
 
     public static class Input
     {

@@ -10,8 +10,7 @@ using Newtonsoft.Json.Linq;
 public class StandInServers
 {
     public readonly string Url;
-    /// <summary>The messages of every chat request received, oldest first.</summary>
-    public readonly ConcurrentQueue<JArray> ChatReceived = new();
+    public readonly ConcurrentQueue<JArray> ChatReceived = new(); // each chat request's messages
     readonly JObject quiz = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "quiz.json")));
 
     public StandInServers()
@@ -36,11 +35,12 @@ public class StandInServers
     void Serve(HttpListenerContext context)
     {
         var request = context.Request;
+        var query = request.QueryString;
         string[] path = request.Url.AbsolutePath.Split('/').Select(Uri.UnescapeDataString).ToArray();
-        int status = 200;
+        string file = Path.Combine(AppContext.BaseDirectory, "assets", path.Last());
+        bool authorized = path.Length < 4 || request.Headers["Authorization"] == "Bearer " + quiz["tokens"][path[3]];
         byte[] body = null;
         JToken json = null;
-        string file = Path.Combine(AppContext.BaseDirectory, "assets", path.Last());
 
         if (request.Url.AbsolutePath == "/v1/chat/completions")
         {
@@ -52,24 +52,15 @@ public class StandInServers
         else if (path[1] == "assets" && path.Length == 3 && File.Exists(file))
             body = File.ReadAllBytes(file);
         else if (request.Url.AbsolutePath == "/api/server.php")
-        {
-            string query = request.QueryString["query"];
-            int n = int.Parse(request.QueryString["num_domande_area"] ?? "0");
-            json = query == "corsi" ? new JArray(quiz["corsi"])
-                : query == "domande_test_attitudinale" ? Domande(null, request.QueryString["corso"], n < 2 ? 0 : n) : null;
-        }
-        else if (path.Length > 3 && path[1] == "api" && request.Headers["Authorization"] != "Bearer " + quiz["tokens"][path[3]])
-            status = 401;
-        else if (path.Length == 4 && path[2] == "corsi")
+            json = query["query"] == "corsi" ? quiz["corsi"]
+                : query["query"] == "domande_test_attitudinale" && int.Parse(query["num_domande_area"]) is var n ? Domande(null, query["corso"], n < 2 ? 0 : n) : null;
+        else if (authorized && path.Length == 4 && path[2] == "corsi")
             json = new JObject { ["data"] = new JArray(quiz["corsi"].Where(c => (string)c["id_its"] == path[3])) };
-        else if (path.Length == 6 && path[2] == "simulatore-test")
+        else if (authorized && path.Length == 6 && path[2] == "simulatore-test")
             json = new JObject { ["data"] = Domande(path[3], path[4], int.Parse(path[5])) };
 
-        if (json != null)
-            body = Encoding.UTF8.GetBytes(json.ToString());
-        else if (body == null && status == 200)
-            status = 404;
-        context.Response.StatusCode = status;
+        body ??= json == null ? null : Encoding.UTF8.GetBytes(json.ToString());
+        context.Response.StatusCode = body != null ? 200 : authorized ? 404 : 401;
         context.Response.OutputStream.Write(body ?? Array.Empty<byte>());
         context.Response.Close();
     }

@@ -7,14 +7,13 @@ using UnityEngine.Networking;
 namespace ChatGptNpc
 {
     /// <summary>
-    /// Sends the visitor's questions to the chat model with the current context and shows the
-    /// reply on the ChatBotNpc beside it.
+    /// Asks the chat model with the current context and shows the reply on the ChatBotNpc.
     /// </summary>
     public class ChatGptHandler : MonoBehaviour
     {
         public static ChatGptHandler Instance;
 
-        [SerializeField] private string apiUrl = "https://api.openai.com/v1/chat/completions";
+        [SerializeField] private string apiUrl;
         [SerializeField] private string apiKey;
         [SerializeField] private string model = "gpt-4o-mini";
         public ChatGptContextInfo currentContextInfo;

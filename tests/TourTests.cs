@@ -18,8 +18,13 @@ public class TourTests
 
     void Ask(string question)
     {
-        if (question == null) Quiz.StartQuizSelection();
-        else ChatGptHandler.Instance.SendQuestion(question);
+        ChatGptHandler.Instance.SendQuestion(question);
+        scene.RunFrames();
+    }
+
+    void StartQuiz()
+    {
+        Quiz.StartQuizSelection();
         scene.RunFrames();
     }
 
@@ -87,7 +92,7 @@ public class TourTests
     [Fact]
     public void ChoosingACourseStartsItsQuiz()
     {
-        Ask(null);
+        StartQuiz();
         Assert.Equal("Sviluppo Web, Robotica", Sent(1));
         Ask("[Sviluppo Web]");
         Assert.Equal("QuizMode", Context);
@@ -106,7 +111,7 @@ public class TourTests
     {
         Quiz.apiVersion = GalriroQuizManager.ApiVersion.Legacy;
         TourScene.Field(Quiz, "numDomandePerArea").SetValue(Quiz, 1);
-        Ask(null);
+        StartQuiz();
         Assert.Equal("Sviluppo Web, Robotica, Turismo", Sent(1));
         int sent = TourScene.Servers.ChatReceived.Count;
         Ask("[Sviluppo Web]");
@@ -119,7 +124,7 @@ public class TourTests
     public void BriledorGetsItsOwnCourses()
     {
         Quiz.idITS = GalriroQuizManager.ItsId.Briledor;
-        Ask(null);
+        StartQuiz();
         Assert.Equal("Turismo", Sent(1));
     }
 
@@ -129,7 +134,7 @@ public class TourTests
         var log = new StringWriter();
         Console.SetOut(log);
         Quiz.baseUrl = "http://127.0.0.1:9";
-        Ask(null);
+        StartQuiz();
         Assert.Contains("errore nella richiesta http://127.0.0.1:9/api/corsi/1: Cannot connect to destination host", log.ToString());
         Assert.Equal("Sede", Context);
     }
@@ -137,7 +142,7 @@ public class TourTests
     [Fact]
     public void StopInTheSelectionStartsChatMode()
     {
-        Ask(null);
+        StartQuiz();
         Ask("[stop]");
         Assert.Equal("ChatMode", Context);
     }

@@ -46,6 +46,12 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public float PercentComplete => IsDone ? 1 : 0;
     }
 
+    public static class AsyncOperationHandleExtensions
+    {
+        // The engine's handle is a struct, invalid until a load assigns it.
+        public static bool IsValid(this AsyncOperationHandle handle) => handle != null;
+    }
+
     public class AsyncOperationHandle<T> : AsyncOperationHandle
     {
         public T Result { get; private set; }

@@ -162,7 +162,7 @@ public class TourTests
     {
         scene.Download("nope");
         scene.RunFrames();
-        Assert.Equal("Si è verificato un errore di rete. Non è stato possibile scaricare l'asset.", scene.LoadingPanel.GetComponent<TMPro.TMP_Text>().text);
+        Assert.Equal("Si è verificato un errore di rete. Non è stato possibile scaricare l'asset. (HTTP/1.1 404 Not Found)", scene.LoadingPanel.GetComponent<TMPro.TMP_Text>().text);
         Assert.True(scene.RetryButton.activeSelf);
         Assert.Null(scene.ChildOf(scene.LoadingPanel));
     }

@@ -14,6 +14,7 @@ public class AIRoomsManager : MonoBehaviour
     [HideInInspector] public bool tourActive;
     
     private ChatBotNpc chatBotNpc;
+    private int roomPrompt;
 
     private void Awake()
     {
@@ -49,6 +50,7 @@ public class AIRoomsManager : MonoBehaviour
         // room description.
         chatBotNpc.StopAnswer();
         string roomInfoData = "";
+        int prompt = ++roomPrompt;
         
         foreach (InfoboxData data in room.roomDatas)
         {
@@ -56,6 +58,10 @@ public class AIRoomsManager : MonoBehaviour
             InfoboxDataInfoContent dataInfo = await data.GetDescriptionData();
             roomInfoData += dataInfo.title + ": " + dataInfo.description + "\n";
         }
+
+        // The visitor left (StopReply) or entered another room while the data was fetched.
+        if (prompt != roomPrompt)
+            return true;
 
         string internalText = "Ecco le informazioni sulla stanza in cui ti trovi tu e l'utente: " + roomInfoData;
 
@@ -69,6 +75,7 @@ public class AIRoomsManager : MonoBehaviour
     
     public void StopReply()
     {
+        roomPrompt++;
         LocomotionSimpleAgent.Instance.UnlockMovement();
         LocomotionSimpleAgent.Instance.ReleaseLockForLooking();
         ChatGptHandler.Instance.RemoveSystemInfo("room");

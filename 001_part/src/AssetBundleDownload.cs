@@ -59,8 +59,7 @@ public class AssetBundleDownload : MonoBehaviour
 
     private void OnDestroy()
     {
-        // Releases the handle taken in DownloadAssetBundle; each retry overwrites opHandle, so
-        // only the latest handle is released here.
+        // Releases the handle taken in DownloadAssetBundle; a retry releases the one before.
         Addressables.Release(opHandle);
     }
 
@@ -78,6 +77,8 @@ public class AssetBundleDownload : MonoBehaviour
         buttonRetry.SetActive(false);
         SetInfoText("Attesa download...");
 
+        if (opHandle.IsValid())
+            Addressables.Release(opHandle);
         // Loads by address, not by bundleName; bundleName is only read by FindBundleInReg.
         opHandle = Addressables.LoadAssetAsync<GameObject>(assetName);
         opHandle.Completed += (handle) =>
@@ -116,7 +117,6 @@ public class AssetBundleDownload : MonoBehaviour
             await Task.Yield();
         }
 
-        // A remote failure sets the text both in Completed and here, and the later write wins.
         if (opHandle.Status == AsyncOperationStatus.Succeeded)
         {
             SetInfoText("Ultimi ritocchi...");
@@ -129,7 +129,8 @@ public class AssetBundleDownload : MonoBehaviour
                 FadePanel(false);
             };
         }
-        else if (opHandle.Status == AsyncOperationStatus.Failed)
+        // A remote failure's text is set in Completed.
+        else if (opHandle.Status == AsyncOperationStatus.Failed && string.IsNullOrEmpty(GetHeader(opHandle)))
         {
             SetInfoText($"Si è verificato un errore di rete. Non è stato possibile scaricare l'asset.");
             buttonRetry.SetActive(true);
@@ -195,7 +196,7 @@ public class AssetBundleDownload : MonoBehaviour
         }
 
         var writer = new StreamWriter(Application.persistentDataPath + "/localCrcReg.txt", false);
-        writer.WriteAsync(regAsString);
+        writer.Write(regAsString);
         writer.Close();
 
     }

@@ -25,7 +25,7 @@ public static class ExtensionMethods
 
 public class AssetBundleDownload : MonoBehaviour
 {
-    private string variableName;
+    private string labelText;
     private AssetBundle assetBundle;
     [SerializeField] private string bundleName;
     [SerializeField] private string assetName;
@@ -66,10 +66,10 @@ public class AssetBundleDownload : MonoBehaviour
     private void OnGUI()
     {
         
-        GUIStyle myStyle = new GUIStyle();
-        myStyle.fontSize = 15;
+        GUIStyle labelStyle = new GUIStyle();
+        labelStyle.fontSize = 15;
 
-        GUI.Label(new Rect(20,20,500,600),variableName,myStyle);
+        GUI.Label(new Rect(20,20,500,600),labelText,labelStyle);
     }
 
     public async void DownloadAssetBundle()

@@ -116,8 +116,8 @@ public class GalriroQuizManager : MonoBehaviour
         // Clears old messages so the new context starts without earlier conversation.
         chatGptHandler.ClearPayloadCache();
 
-        string myText = string.Join(", ", corsi);
-        chatGptHandler.SendQuestion("[start]", false, additionalChatGptContext: myText);
+        string corsiText = string.Join(", ", corsi);
+        chatGptHandler.SendQuestion("[start]", false, additionalChatGptContext: corsiText);
     }
 
     string CorsiUrl() => apiVersion == ApiVersion.Legacy

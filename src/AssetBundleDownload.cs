@@ -132,7 +132,7 @@ public class AssetBundleDownload : MonoBehaviour
         // A remote failure's text is set in Completed.
         else if (opHandle.Status == AsyncOperationStatus.Failed && string.IsNullOrEmpty(GetHeader(opHandle)))
         {
-            SetInfoText($"Si è verificato un errore di rete. Non è stato possibile scaricare l'asset.");
+            SetInfoText("Si è verificato un errore di rete. Non è stato possibile scaricare l'asset.");
             buttonRetry.SetActive(true);
         }
     }
@@ -209,7 +209,7 @@ public class AssetBundleDownload : MonoBehaviour
     private void FadePanel(bool fadeIn)
     {
         NormelorUtility.Utility.FadeCanvasGroup(panelCanvasGroup, fadeIn ? 1 : 0, 0.2f, this,
-            animateInteractivity:fadeIn ? true : false);
+            animateInteractivity:fadeIn);
     }
     
     /// <summary>
